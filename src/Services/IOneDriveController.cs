@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Dubbing_Studio.Services;
+
+/// <summary>
+/// Pauses OneDrive syncing for two hours.
+/// </summary>
+public interface IOneDriveController
+{
+    Task PauseTwoHoursAsync();
+}
