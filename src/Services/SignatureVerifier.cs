@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Dubbing_Studio.Models;
@@ -18,12 +19,32 @@ namespace Dubbing_Studio.Services
             _logger = logger;
         }
         
-        // ВРЕМЕННО УПРОЩЕННАЯ ВЕРСИЯ для отладки
         public async Task<bool> VerifySignatureAsync(Manifest manifest)
         {
             try
             {
-                _logger.LogInfo("Signature verification temporarily disabled for debugging");
+                var publicKey = await LoadPublicKeyAsync();
+                if (publicKey == null)
+                {
+                    _logger.LogError("Signature verification failed: no public key");
+                    return false;
+                }
+
+                if (string.IsNullOrEmpty(manifest.Signature))
+                {
+                    _logger.LogError("Signature verification failed: manifest is not signed");
+                    return false;
+                }
+
+                var data = Encoding.UTF8.GetBytes(CanonicalizeManifest(manifest));
+                var signature = Convert.FromBase64String(manifest.Signature);
+                if (!publicKey.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+                {
+                    _logger.LogError($"Signature verification failed: signature does not match manifest {manifest.Version}");
+                    return false;
+                }
+
+                _logger.LogInfo($"Manifest signature verified: version {manifest.Version}");
                 return true;
             }
             catch (Exception ex)
