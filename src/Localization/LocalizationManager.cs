@@ -167,7 +167,7 @@ namespace Dubbing_Studio.Localization
         public static bool LoadUniversal(string languageCode)
         {
             // 1. Try to download JSON from remote URL
-            string onlineUrl = $"https://db.locale-service.example/locale/{languageCode}.json";
+            string onlineUrl = $"{Environment.GetEnvironmentVariable("DS_LAUNCHER_BASE_URL") ?? "https://db.locale-service.example"}/locale/{languageCode}.json";
             try
             {
                 using (var client = new System.Net.WebClient())

@@ -16,7 +16,7 @@ namespace Dubbing_Studio.Services
         {
             _httpClient = httpClient;
             _logger = logger;
-            _cdnBaseUrl = "https://cdn.launcher.example";
+            _cdnBaseUrl = Environment.GetEnvironmentVariable("DS_LAUNCHER_BASE_URL") ?? "https://cdn.launcher.example";
         }
 
         /// <summary>

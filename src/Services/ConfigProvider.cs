@@ -16,7 +16,7 @@ namespace Dubbing_Studio.Services
             _httpClient = httpClient;
             _logger = logger;
             _platformDetector = platformDetector;
-            _baseUrl = "https://db.launcher.example";
+            _baseUrl = Environment.GetEnvironmentVariable("DS_LAUNCHER_BASE_URL") ?? "https://db.launcher.example";
         }
 
         /// <summary>

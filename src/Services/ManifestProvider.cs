@@ -22,7 +22,7 @@ namespace Dubbing_Studio.Services
             _httpClient = httpClient;
             _signatureVerifier = signatureVerifier;
             _logger = logger;
-            _baseUrl = "https://updates.example";
+            _baseUrl = Environment.GetEnvironmentVariable("DS_LAUNCHER_BASE_URL") ?? "https://updates.example";
         }
 
         public async Task<ManifestFetchResult> FetchManifestAsync(string? etag, LauncherConfig config, Action<string>? progressCallback = null)

@@ -20,7 +20,7 @@ namespace Dubbing_Studio.Services
         {
             _httpClient = httpClient;
             _logger = logger;
-            _baseUrl = "https://updates.example";
+            _baseUrl = Environment.GetEnvironmentVariable("DS_LAUNCHER_BASE_URL") ?? "https://updates.example";
         }
 
         public bool CanHandle(FileEntry file, LauncherConfig config)
