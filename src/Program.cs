@@ -555,7 +555,7 @@ namespace Dubbing_Studio
         {
             try
             {
-                var logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Launcher.log");
+                var logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dubbing Studio Files", "Launcher.log");
                 if (File.Exists(logPath))
                 {
                     Process.Start(new ProcessStartInfo

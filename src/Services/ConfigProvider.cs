@@ -79,13 +79,6 @@ namespace Dubbing_Studio.Services
             LauncherConfig localConfig,
             ServerConfig? serverConfig)
         {
-            // With no server config the local object is returned as is, so an "auto" platform is
-            // left unresolved on this path.
-            if (serverConfig == null)
-            {
-                return localConfig;
-            }
-
             // Determine platform (auto-detect if needed)
             var platform = string.IsNullOrEmpty(localConfig.Platform) || localConfig.Platform == "auto"
                 ? _platformDetector.DetectPlatform()
@@ -96,7 +89,7 @@ namespace Dubbing_Studio.Services
             {
                 Channel = localConfig.Channel,
                 Platform = platform,
-                DownloadMode = serverConfig.DownloadMode ?? localConfig.DownloadMode,
+                DownloadMode = serverConfig?.DownloadMode ?? localConfig.DownloadMode,
                 MaxParallelDownloads = localConfig.MaxParallelDownloads,
                 ConnectionTimeoutSec = localConfig.ConnectionTimeoutSec,
                 ReadWriteTimeoutSec = localConfig.ReadWriteTimeoutSec,

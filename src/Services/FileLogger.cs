@@ -66,9 +66,6 @@ namespace Dubbing_Studio.Services
 
         private void FlushLogs(object? state)
         {
-            if (_disposed)
-                return;
-
             var logsToWrite = new System.Collections.Generic.List<string>();
             // The queue is drained before taking the lock, so entries added meanwhile wait for the
             // next tick.
@@ -137,7 +134,6 @@ namespace Dubbing_Studio.Services
             // flush runs explicitly.
             _disposed = true;
             _flushTimer?.Dispose();
-            // FlushLogs returns at once when _disposed is true, so this call writes nothing.
             FlushLogs(null);
         }
 
@@ -145,9 +141,7 @@ namespace Dubbing_Studio.Services
         {
             try
             {
-                var baseDir = AppDomain.CurrentDomain.BaseDirectory;
-                // Searches the application folder, not the "Dubbing Studio Files" folder the
-                // logger writes to.
+                var baseDir = Path.GetDirectoryName(_logFilePath)!;
                 var logFiles = Directory.GetFiles(baseDir, "Launcher*.log");
                 
                 foreach (var logFile in logFiles)

@@ -148,8 +148,8 @@ namespace Dubbing_Studio.Services
         }
 
         /// <summary>
-        /// Keeps the first keepCount folders in descending name order. Names are compared as
-        /// strings, so "10.0" sorts below "9.0" and the newer one can be deleted.
+        /// Keeps the first keepCount folders in descending version order; names that are not
+        /// versions sort last.
         /// </summary>
         public async Task CleanupOldPackagesAsync(int keepCount)
         {
@@ -161,7 +161,7 @@ namespace Dubbing_Studio.Services
 
                 var packageDirs = Directory.GetDirectories(packagesDir)
                     .Select(d => new DirectoryInfo(d))
-                    .OrderByDescending(d => d.Name) // Sort by version name (newest first)
+                    .OrderByDescending(d => Version.TryParse(d.Name.Split('+')[0], out var v) ? v : new Version()) // Sort by version (newest first)
                     .ToList();
 
                 // Keep the newest packages, delete the rest
