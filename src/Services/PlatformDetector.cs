@@ -1,19 +1,34 @@
 using System;
-using System.IO;
-using System.Net.Http;
-using System.Threading.Tasks;
-using Dubbing_Studio.Models;
+using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace Dubbing_Studio.Services
 {
-    // SKELETON
+    /// <summary>
+    /// Platform names follow the .NET runtime identifiers, such as "win-x64".
+    /// </summary>
     public class PlatformDetector : IPlatformDetector
     {
-        public PlatformDetector() { }
-        public string DetectPlatform() => throw new NotImplementedException();
-        public string DetectPlatformAnyCpu() => throw new NotImplementedException();
-        public string GetPlatformInfo() => throw new NotImplementedException();
-        public bool IsPlatformSupported() => throw new NotImplementedException();
-        public string[] GetSupportedPlatforms() => throw new NotImplementedException();
+        public string DetectPlatform() => GetPlatformName(RuntimeInformation.ProcessArchitecture);
+
+        /// <summary>
+        /// Uses the OS architecture, so a 32-bit process on 64-bit Windows reports "win-x64".
+        /// </summary>
+        public string DetectPlatformAnyCpu() => GetPlatformName(RuntimeInformation.OSArchitecture);
+
+        public string GetPlatformInfo()
+        {
+            return $"{RuntimeInformation.OSDescription}, OS architecture {RuntimeInformation.OSArchitecture}, process architecture {RuntimeInformation.ProcessArchitecture}, platform {DetectPlatform()}";
+        }
+
+        public bool IsPlatformSupported() => GetSupportedPlatforms().Contains(DetectPlatform());
+
+        public string[] GetSupportedPlatforms() => new[] { "win-x64", "win-x86", "win-arm64" };
+
+        private static string GetPlatformName(Architecture architecture)
+        {
+            var os = OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "osx" : "linux";
+            return $"{os}-{architecture.ToString().ToLowerInvariant()}";
+        }
     }
 }
