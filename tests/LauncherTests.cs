@@ -34,7 +34,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public async Task Run_installs_a_release_skips_it_when_unchanged_and_patches_the_next_one()
+    public async Task Run_installs_a_release_skips_it_when_unchanged_and_fetches_only_what_the_next_one_changes()
     {
         TestServices.Reset();
         var app = Path.Combine(TestServices.DataRoot, "app");
@@ -61,9 +61,11 @@ public class LauncherTests
 
             stub.AddFile("a.txt", "alpha 2");
             stub.SetManifest("2.0.0", new FileEntry { Path = "a.txt" });
+            stub.SetConfig("""{"downloadMode":"api"}""");
             stub.Requests.Clear();
             Assert.Equal(LauncherState.Success, (await RunLauncherAsync()).States.Last());
-            Assert.Equal(new[] { "GET /client/a.txt" }, stub.Requests.Where(r => r.StartsWith("GET /client/")));
+            var download = Assert.Single(stub.Requests, r => r.StartsWith("GET /client/") || r.StartsWith("GET /api/launcher/download"));
+            Assert.Matches("^GET /api/launcher/download\\?channel=stable&platform=[a-z]+-[a-z0-9]+&path=a.txt$", download);
             Assert.Equal("alpha 2", File.ReadAllText(Path.Combine(app, "a.txt")));
             Assert.False(File.Exists(Path.Combine(app, "sub", "b.txt")));
         }
