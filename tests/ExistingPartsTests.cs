@@ -17,12 +17,15 @@ public class LocalizationManagerTests
         File.WriteAllText(Path.Combine(stub.DataDir, "locale", "xx-ON.json"), """{"Greeting":"online"}""");
         Directory.CreateDirectory(Languages);
         File.WriteAllText(Path.Combine(Languages, "xx-LO.json"), """{"Greeting":"local"}""");
+        File.WriteAllText(Path.Combine(Languages, "xx-XM.xml"), "<Language><Other>xml</Other></Language>");
         try
         {
             Assert.True(LocalizationManager.LoadUniversal("xx-ON"));
             Assert.Equal("online", LocalizationManager.T("Greeting"));
             Assert.True(LocalizationManager.LoadUniversal("xx-LO"));
             Assert.Equal("local", LocalizationManager.T("Greeting"));
+            Assert.True(LocalizationManager.LoadUniversal("xx-XM"));
+            Assert.Equal(("xml", "Greeting"), (LocalizationManager.T("Other"), LocalizationManager.T("Greeting")));
             Assert.False(LocalizationManager.LoadUniversal("xx-NO"));
             Assert.Equal("Retry", LocalizationManager.T("UI.RetryButton"));
             Assert.Equal(("fb", "No.Such"), (LocalizationManager.T("No.Such", "fb"), LocalizationManager.T("No.Such")));
@@ -30,6 +33,7 @@ public class LocalizationManagerTests
         finally
         {
             File.Delete(Path.Combine(Languages, "xx-LO.json"));
+            File.Delete(Path.Combine(Languages, "xx-XM.xml"));
         }
     }
 

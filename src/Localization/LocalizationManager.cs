@@ -122,7 +122,10 @@ namespace Dubbing_Studio.Localization
                     LanguageCode = root != null && root.Attribute("Name") != null
                         ? root.Attribute("Name").Value
                         : Path.GetFileNameWithoutExtension(filePath);
-                    FlattenXml(root, "", _translations);
+                    // A fresh table, so a language loaded before leaves no keys behind.
+                    var translations = new Dictionary<string, string>();
+                    FlattenXml(root, "", translations);
+                    _translations = translations;
                     return true;
                 }
             }
@@ -212,7 +215,6 @@ namespace Dubbing_Studio.Localization
             {
                 try
                 {
-                    // TryLoadXml appends to the existing table without clearing it.
                     if (TryLoadXml(localXml))
                     {
                         LanguageCode = languageCode;
