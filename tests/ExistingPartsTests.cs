@@ -97,7 +97,7 @@ public class UpdatePlannerTests
         Directory.CreateDirectory(app);
         Directory.CreateDirectory(package);
         var old = new string('o', 100);
-        foreach (var (name, content) in new[] { ("same.txt", "same"), ("small.bin", old), ("big.bin", old), ("edited.bin", old + "!") })
+        foreach (var (name, content) in new[] { ("same.txt", "same"), ("small.bin", old), ("big.bin", old), ("edited.bin", old + "!"), ("other-base.bin", old) })
             File.WriteAllText(Path.Combine(app, name), content);
         File.WriteAllText(Path.Combine(package, "packaged.txt"), "packaged");
 
@@ -108,11 +108,12 @@ public class UpdatePlannerTests
             return entry;
         }
         var remote = new Manifest { Version = "2.0", Files = { Entry("same.txt", "same"), Entry("missing.txt", "new"), Entry("packaged.txt", "packaged"),
-            Patched("small.bin", 60), Patched("big.bin", 61), Patched("edited.bin", 10) } };
-        var local = State("1.0", Entry("small.bin", old), Entry("big.bin", old), Entry("edited.bin", old), Entry("dropped.txt", "x"));
+            Patched("small.bin", 60), Patched("big.bin", 61), Patched("edited.bin", 10), Patched("other-base.bin", 10) } };
+        remote.Files[^1].PatchFrom = "0.9";
+        var local = State("1.0", Entry("small.bin", old), Entry("big.bin", old), Entry("edited.bin", old), Entry("other-base.bin", old), Entry("dropped.txt", "x"));
 
         var plan = TestServices.Build().GetRequiredService<IUpdatePlanner>().BuildPlan(local, remote, new LauncherConfig(), "/staging");
-        Assert.Equal(new[] { "missing.txt", "big.bin", "edited.bin" }, plan.FilesToDownload.Select(i => i.File.Path));
+        Assert.Equal(new[] { "missing.txt", "big.bin", "edited.bin", "other-base.bin" }, plan.FilesToDownload.Select(i => i.File.Path));
         Assert.All(plan.FilesToDownload, i => Assert.False(i.IsPatch));
         Assert.Equal(("small.bin", 60L), (plan.PatchesToApply.Single().File.Path, plan.PatchesToApply.Single().ExpectedSize));
         Assert.Equal(new[] { "dropped.txt" }, plan.FilesToDelete);

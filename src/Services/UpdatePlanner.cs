@@ -216,6 +216,12 @@ namespace Dubbing_Studio.Services
             }
                 
             // Check if patch base version matches local version
+            if (NormalizeVersion(remoteFile.PatchFrom) != NormalizeVersion(localState.Manifest.Version))
+            {
+                _logger.LogInfo($"Cannot patch {remoteFile.Path}: patch base version {remoteFile.PatchFrom} != local version {localState.Manifest.Version}");
+                return false;
+            }
+
             var localFile = localState.Manifest.Files.FirstOrDefault(f => f.Path == remoteFile.Path);
             if (localFile == null)
             {
