@@ -48,7 +48,7 @@ namespace Dubbing_Studio.Services
                     EnsureShellSafePath(junctionPath);
                     EnsureShellSafePath(targetPath);
 
-                    var process = new Process
+                    using var process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -113,7 +113,7 @@ namespace Dubbing_Studio.Services
                     // non-empty real folder here makes rmdir fail instead of wiping it.
                     EnsureShellSafePath(junctionPath);
 
-                    var process = new Process
+                    using var process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -206,13 +206,16 @@ namespace Dubbing_Studio.Services
                     // CreateJunctionAsync.
                     EnsureShellSafePath(junctionPath);
 
-                    // Use dir command to get junction target
-                    var process = new Process
+                    // Use dir command to get junction target: listing the parent folder shows the
+                    // junction itself as "<JUNCTION>     name [target]"
+                    var fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(junctionPath));
+                    var marker = $" {Path.GetFileName(fullPath)} [";
+                    using var process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
                             FileName = "cmd.exe",
-                            Arguments = $"/c dir \"{junctionPath}\"",
+                            Arguments = $"/c dir /AL \"{Path.GetDirectoryName(fullPath)}\"",
                             UseShellExecute = false,
                             CreateNoWindow = true,
                             RedirectStandardOutput = true,
@@ -221,27 +224,28 @@ namespace Dubbing_Studio.Services
                     };
 
                     process.Start();
-                    // Synchronous wait, unlike the async methods above, so this blocks the calling
-                    // thread until dir finishes.
+                    // The output is read before waiting, so a long listing cannot fill the pipe and
+                    // block dir. Synchronous, unlike the async methods above, so this blocks the
+                    // calling thread until dir finishes.
+                    var output = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
 
                     if (process.ExitCode == 0)
                     {
-                        var output = process.StandardOutput.ReadToEnd();
                         // Parse output to find target path
                         // This is a simplified implementation
                         var lines = output.Split('\n');
                         foreach (var line in lines)
                         {
-                            if (line.Contains("<<JUNCTION>>"))
+                            if (line.Contains("<JUNCTION>") && line.Contains(marker))
                             {
-                                // Takes the text after the marker as the target, as printed by dir
-                                // for that line; if no line carries the marker the method falls
-                                // through to null.
-                                var parts = line.Split(new[] { "<<JUNCTION>>" }, StringSplitOptions.None);
+                                // Takes the text between the name and the closing bracket as the
+                                // target; if no line carries the marker the method falls through
+                                // to null.
+                                var parts = line.Split(new[] { marker }, StringSplitOptions.None);
                                 if (parts.Length > 1)
                                 {
-                                    return parts[1].Trim();
+                                    return parts[1].Trim().TrimEnd(']');
                                 }
                             }
                         }
