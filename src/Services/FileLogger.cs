@@ -142,7 +142,7 @@ namespace Dubbing_Studio.Services
             try
             {
                 var baseDir = Path.GetDirectoryName(_logFilePath)!;
-                var logFiles = Directory.GetFiles(baseDir, "Launcher*.log");
+                var logFiles = Directory.GetFiles(baseDir, "Launcher.log*");
                 
                 foreach (var logFile in logFiles)
                 {
