@@ -141,6 +141,7 @@ namespace Dubbing_Studio.Services
                         _mainWindow.Topmost = true;
                         _mainWindow.Activate();
                         _mainWindow.Focus();
+                        _mainWindow.Topmost = false;
                     }
                 }
                 catch (Exception ex)
@@ -167,6 +168,7 @@ namespace Dubbing_Studio.Services
                             _mainWindow.Topmost = true;
                             _mainWindow.Activate();
                             _mainWindow.Focus();
+                            _mainWindow.Topmost = false;
                         }
                     }
                     catch (Exception ex)
