@@ -343,7 +343,7 @@ namespace Dubbing_Studio
                 // Kill any process running from the old EXE path to release locks (but not current)
                 try
                 {
-                    int currentPid = Process.GetCurrentProcess().Id;
+                    int currentPid = Environment.ProcessId;
                     var expectedExe = Path.Combine(oldPath, "Dubbing Studio.exe");
                     foreach (var p in Process.GetProcessesByName("Dubbing Studio"))
                     {
@@ -364,6 +364,7 @@ namespace Dubbing_Studio
                             }
                         }
                         catch { }
+                        finally { p.Dispose(); }
                     }
                 }
                 catch (Exception killEx)
