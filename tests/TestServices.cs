@@ -10,8 +10,14 @@ public static class TestServices
 {
     public static string DataRoot { get; } = Path.Combine(AppContext.BaseDirectory, "Dubbing Studio Files");
 
-    public static IServiceProvider Build() =>
-        (IServiceProvider)CallProgram("SetupServices")!;
+    private static readonly List<IDisposable> Built = new();
+
+    public static IServiceProvider Build()
+    {
+        var services = (IServiceProvider)CallProgram("SetupServices")!;
+        Built.Add((IDisposable)services);
+        return services;
+    }
 
     public static object? CallProgram(string method, params object[] args) =>
         typeof(Dubbing_Studio.Services.Downloader).Assembly.GetType("Dubbing_Studio.Program")!
@@ -22,6 +28,10 @@ public static class TestServices
     /// </summary>
     public static void Reset()
     {
+        // Earlier tests' loggers flush and stop their timers, so none writes into the folder
+        // while it is deleted.
+        Built.ForEach(services => services.Dispose());
+        Built.Clear();
         if (Directory.Exists(DataRoot))
             Directory.Delete(DataRoot, true);
         Directory.CreateDirectory(Path.Combine(DataRoot, "state"));
