@@ -169,10 +169,10 @@ namespace Dubbing_Studio.Services
             }
             catch (Exception ex) { log($"[WARN] File.Replace failed: {ex.GetType().Name}: {ex.Message}"); }
 
-            var copyFlags = 0;
+            var cancel = 0;
             // A copy can succeed where a rename is denied, for example across volumes; the temp
             // file is then deleted on a best-effort basis.
-            if (Native.CopyFileEx(tmpPath, finalPath, IntPtr.Zero, IntPtr.Zero, ref copyFlags, 0))
+            if (Native.CopyFileEx(tmpPath, finalPath, IntPtr.Zero, IntPtr.Zero, ref cancel, 0))
             {
                 log($"Copied {tmpPath} -> {finalPath} (CopyFileEx)");
                 try { File.Delete(tmpPath); } catch { }
@@ -180,8 +180,8 @@ namespace Dubbing_Studio.Services
             }
             
             // Read at once so the CopyFileEx error code is not overwritten by later calls.
-            var errMvBackup = Marshal.GetLastPInvokeError();
-            log($"[WARN] CopyFileEx failed (0x{errMvBackup:X8}): {new Win32Exception(errMvBackup).Message}");
+            var copyError = Marshal.GetLastPInvokeError();
+            log($"[WARN] CopyFileEx failed (0x{copyError:X8}): {new Win32Exception(copyError).Message}");
 
             // DELAY_UNTIL_REBOOT usually requires administrator rights; success here means the
             // file is not replaced until the next restart.
