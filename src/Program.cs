@@ -180,8 +180,7 @@ namespace Dubbing_Studio
 
                 // Create UI controller
                 SimpleLogger.LogInfo("Getting UI Controller");
-                var dispatcher = window.Dispatcher;
-                var uiController = new Dubbing_Studio.Services.UiController(services.GetRequiredService<ILogger>(), dispatcher, window);
+                var uiController = new Dubbing_Studio.Services.UiController(services.GetRequiredService<ILogger>(), window.Dispatcher, window);
                 var viewModel = uiController.ViewModel;
                 SimpleLogger.LogInfo("UI Controller obtained successfully");
 

@@ -37,14 +37,11 @@ namespace Dubbing_Studio.Services
             long? rangeEnd = null,
             IProgress<long>? progress = null)
         {
-            var platform = config.Platform;
-            var channel = config.Channel;
-            
             // Construct CDN URL
             var cdnUrl = $"{_cdnBaseUrl}/client/{file.Path}";
             
             // Platform and channel are only logged here; the URL depends on the file path alone.
-            _logger.LogInfo($"Downloading {file.Path} from CDN: {cdnUrl} (platform: {platform}, channel: {channel})");
+            _logger.LogInfo($"Downloading {file.Path} from CDN: {cdnUrl} (platform: {config.Platform}, channel: {config.Channel})");
 
             try
             {

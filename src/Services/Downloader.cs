@@ -176,8 +176,7 @@ namespace Dubbing_Studio.Services
                 return 0;
 
             var bytesPerSecond = bytes / elapsed.TotalSeconds;
-            var mbps = bytesPerSecond / (1024.0 * 1024.0);
-            return mbps;
+            return bytesPerSecond / (1024.0 * 1024.0);
         }
 
         /// <summary>
@@ -196,8 +195,7 @@ namespace Dubbing_Studio.Services
             if (speed == 0)
                 return TimeSpan.Zero;
 
-            var eta = TimeSpan.FromSeconds(remainingBytes / speed);
-            return eta;
+            return TimeSpan.FromSeconds(remainingBytes / speed);
         }
 
         private static string FormatBytes(long bytes)

@@ -206,8 +206,7 @@ namespace Dubbing_Studio.Services
                 _logger.LogDebug($"Created staging directory: {stagingBaseDir}");
             }
 
-            var uniqueStagingDir = Path.Combine(stagingBaseDir, Guid.NewGuid().ToString());
-            return uniqueStagingDir;
+            return Path.Combine(stagingBaseDir, Guid.NewGuid().ToString());
         }
 
         /// <summary>

@@ -36,19 +36,15 @@ namespace Dubbing_Studio.Services
         /// </summary>
         public async Task<Stream> DownloadFileAsync(FileEntry file, string destinationPath, LauncherConfig config, long? rangeStart = null, long? rangeEnd = null, IProgress<long>? progress = null)
         {
-            var platform = config.Platform;
-            var channel = config.Channel;
-            
             // The URL is built from file.Path alone; platform and channel are only logged, not
             // sent.
             var downloadUrl = $"{_baseUrl}/client/{file.Path}";
 
-            _logger.LogInfo($"Downloading {file.Path} from {downloadUrl} (platform: {platform}, channel: {channel})");
+            _logger.LogInfo($"Downloading {file.Path} from {downloadUrl} (platform: {config.Platform}, channel: {config.Channel})");
             
             try
             {
-                var stream = await _httpClient.DownloadStreamAsync(downloadUrl, rangeStart, rangeEnd);
-                return stream;
+                return await _httpClient.DownloadStreamAsync(downloadUrl, rangeStart, rangeEnd);
             }
             catch (Exception ex)
             {
