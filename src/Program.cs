@@ -170,7 +170,7 @@ namespace Dubbing_Studio
                 SimpleLogger.LogInfo("Creating MainWindow");
                 // The window is created before the controller because the controller needs the
                 // window's Dispatcher to marshal updates from the background launcher thread.
-                var window = new Dubbing_Studio.UI.MainWindow();
+                var window = new MainWindow();
                 SimpleLogger.LogInfo("MainWindow created successfully");
 
                 // Setup services
@@ -180,7 +180,7 @@ namespace Dubbing_Studio
 
                 // Create UI controller
                 SimpleLogger.LogInfo("Getting UI Controller");
-                var uiController = new Dubbing_Studio.Services.UiController(services.GetRequiredService<ILogger>(), window.Dispatcher, window);
+                var uiController = new UiController(services.GetRequiredService<ILogger>(), window.Dispatcher, window);
                 var viewModel = uiController.ViewModel;
                 SimpleLogger.LogInfo("UI Controller obtained successfully");
 
@@ -299,7 +299,7 @@ namespace Dubbing_Studio
         {
             var services = new ServiceCollection();
             
-            services.AddSingleton<Dubbing_Studio.Services.ILogger, FileLogger>();
+            services.AddSingleton<ILogger, FileLogger>();
             services.AddSingleton<ILocalStore, LocalStore>();
             services.AddSingleton<IHttpClient, RetryHttpClient>();
             services.AddSingleton<ISignatureVerifier, SignatureVerifier>();

@@ -45,7 +45,7 @@ namespace Dubbing_Studio.Localization
                     // Rewinds the stream because a previous attempt may already have read it.
                     stream.Position = 0;
                     string json = sr.ReadToEnd();
-                    var translations = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(json);
+                    var translations = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
                     if (translations != null)
                     {
                         foreach (var kvp in translations)
@@ -95,7 +95,7 @@ namespace Dubbing_Studio.Localization
                 if (Path.GetExtension(filePath).Equals(".json", StringComparison.OrdinalIgnoreCase))
                 {
                     string json = File.ReadAllText(filePath);
-                    var translations = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(json);
+                    var translations = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
                     if (translations != null)
                     {
                         foreach (var kvp in translations)
@@ -173,12 +173,12 @@ namespace Dubbing_Studio.Localization
             string onlineUrl = $"{Environment.GetEnvironmentVariable("DS_LAUNCHER_BASE_URL") ?? "https://db.locale-service.example"}/locale/{languageCode}.json";
             try
             {
-                using (var client = new System.Net.WebClient())
+                using (var client = new WebClient())
                 {
                     string json = client.DownloadString(onlineUrl);
                     if (!string.IsNullOrWhiteSpace(json))
                     {
-                        var translations = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(json);
+                        var translations = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
                         if (translations != null && translations.Count > 0)
                         {
                             // Replaces the whole table with the downloaded one. A non-empty result
@@ -200,7 +200,7 @@ namespace Dubbing_Studio.Localization
                 try
                 {
                     string json = File.ReadAllText(localJson);
-                    var translations = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(json);
+                    var translations = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
                     if (translations != null && translations.Count > 0)
                     {
                         _translations = translations;
@@ -312,7 +312,7 @@ namespace Dubbing_Studio.Localization
                     using (var reader = new StreamReader(stream))
                     {
                         string json = reader.ReadToEnd();
-                        _userAgreementLinks = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(json)
+                        _userAgreementLinks = JsonSerializer.Deserialize<Dictionary<string, string>>(json)
                             ?? new Dictionary<string, string>();
                     }
                     return;
@@ -325,7 +325,7 @@ namespace Dubbing_Studio.Localization
             {
                 // Read and parse errors are not caught here and propagate to the caller.
                 string json = File.ReadAllText(filePath);
-                _userAgreementLinks = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(json)
+                _userAgreementLinks = JsonSerializer.Deserialize<Dictionary<string, string>>(json)
                     ?? new Dictionary<string, string>();
             }
             else

@@ -24,7 +24,7 @@ namespace Dubbing_Studio.Services
         {
             // Must run right after the failing P/Invoke, before any other native call overwrites
             // the last error.
-            int err = System.Runtime.InteropServices.Marshal.GetLastPInvokeError();
+            int err = Marshal.GetLastPInvokeError();
             throw new IOException(
                 $"{action} failed (0x{err:X8}) for '{pathFrom}' -> '{pathTo}' : {new Win32Exception(err).Message}");
         }
@@ -193,7 +193,7 @@ namespace Dubbing_Studio.Services
             }
 
             // At this point the last error comes from the reboot-scheduling MoveFileEx.
-            FileUtils.ThrowLastWin32("Finalize", tmpPath, finalPath);
+            ThrowLastWin32("Finalize", tmpPath, finalPath);
         }
 
         /// <summary>
