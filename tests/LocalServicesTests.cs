@@ -1,6 +1,6 @@
 namespace DubbingStudio.Tests;
 
-public class SlipTests
+public class LocalServicesTests
 {
     [Fact]
     public async Task LocalStore_keeps_the_newest_packages_by_version_and_round_trips_its_config()
